@@ -509,7 +509,7 @@ namespace SimplePad
                 // rejoined with the platform newline, so a file with a single header line "#BG:
                 // 1,2,3" loads as an empty document. The file's final line break is dropped,
                 // because ReadAllLines does not return an empty last entry.
-                _editor.Text = string.Join(Environment.NewLine, lines[dataStart..]);
+                _editor.Text = string.Join(Environment.NewLine, lines, dataStart, lines.Length - dataStart);
                 if (loadedBg.HasValue)
                     _editor.BackColor = loadedBg.Value;
                 if (loadedFg.HasValue)
