@@ -677,7 +677,7 @@ namespace SimplePad
 
                 try
                 {
-                    var response = await client.PostAsync("https://api.openai.com/v1/chat/completions", jsonRequest);
+                    var response = await client.PostAsync(Environment.GetEnvironmentVariable("SIMPLEPAD_OPENAI_URL") ?? "https://api.openai.com/v1/chat/completions", jsonRequest);
                     // A non-2xx status throws here, so an invalid key shows up as an API error
                     // message.
                     response.EnsureSuccessStatusCode();
