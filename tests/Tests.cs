@@ -3,9 +3,13 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
+using System.Threading;
 using System.Windows.Forms;
+using Timer = System.Windows.Forms.Timer;
 
 namespace SimplePad.Tests
 {
@@ -15,20 +19,44 @@ namespace SimplePad.Tests
         private static readonly string Temp = Path.Combine(Path.GetTempPath(), "simplepad-tests-" + Guid.NewGuid().ToString("N"));
         private static readonly List<Timer> Timers = new();
         private static readonly List<string> Seen = new();
+        private static readonly string KeyPath = Path.Combine(Temp, "config", "SimplePad_openai.key");
+        private static string? _stubUrl;
 
         [STAThread]
         private static int Main()
         {
-            Directory.CreateDirectory(Temp);
+            // Under Mono the application data folder, where the key file lives, is $XDG_CONFIG_HOME.
+            Directory.CreateDirectory(Path.GetDirectoryName(KeyPath));
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.GetDirectoryName(KeyPath));
+            // A dialog that no test answers is cancelled at the watchdog's next tick, so a broken job fails its test
+            // instead of blocking the run.
+            var unanswered = new List<string>();
+            var waiting = new HashSet<Form>();
+            var watchdog = new Timer { Interval = 3000 };
+            watchdog.Tick += (_, __) =>
+            {
+                foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                {
+                    if (waiting.Add(dialog)) continue;
+                    unanswered.Add(dialog.Text);
+                    dialog.DialogResult = DialogResult.Cancel;
+                }
+            };
+            watchdog.Start();
             int passed = 0, failed = 0;
             foreach (var test in typeof(Tests).GetMethods(BindingFlags.Static | BindingFlags.NonPublic).Where(m => m.Name.StartsWith("Test")))
             {
                 Seen.Clear();
-                try { test.Invoke(null, null); passed++; }
-                catch (TargetInvocationException ex)
+                unanswered.Clear();
+                string? failure = null;
+                try { test.Invoke(null, null); }
+                catch (TargetInvocationException ex) { failure = ex.InnerException?.Message; }
+                if (unanswered.Count > 0) failure = $"unanswered dialog '{unanswered[0]}'; {failure}";
+                if (failure == null) passed++;
+                else
                 {
                     failed++;
-                    Console.WriteLine($"FAIL {test.Name}: {ex.InnerException?.Message}");
+                    Console.WriteLine($"FAIL {test.Name}: {failure}");
                 }
                 foreach (var timer in Timers) timer.Dispose();
                 Timers.Clear();
@@ -97,6 +125,65 @@ namespace SimplePad.Tests
 
         private static void Press(Form dialog, string button) =>
             dialog.Controls.OfType<Button>().First(b => b.Text == button).PerformClick();
+
+        private static void Type(Form dialog, string text, string button)
+        {
+            dialog.Controls.OfType<TextBox>().First().Text = text;
+            Press(dialog, button);
+        }
+
+        // Pumps the message loop until the condition holds, for at most ten seconds.
+        private static void Until(Func<bool> condition, string what)
+        {
+            var end = DateTime.Now.AddSeconds(10);
+            while (!condition())
+            {
+                if (DateTime.Now > end) throw new Exception("timed out waiting for " + what);
+                Application.DoEvents();
+                Thread.Sleep(10);
+            }
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        // Starts the API stand-in once, in this process, and points the program at it.
+        private static void UseStub()
+        {
+            if (_stubUrl == null)
+            {
+                int port = FreePort();
+                new Thread(() => OpenAiStub.Program.Main(new[] { port.ToString() })) { IsBackground = true }.Start();
+                _stubUrl = $"http://127.0.0.1:{port}/v1/chat/completions";
+                Until(() => { try { new TcpClient("127.0.0.1", port).Close(); return true; } catch (SocketException) { return false; } }, "the stand-in");
+            }
+            Environment.SetEnvironmentVariable("SIMPLEPAD_OPENAI_URL", _stubUrl);
+        }
+
+        // Opens AI Tools, which rebuilds its items, and returns their texts.
+        private static string[] AiTools(Form form)
+        {
+            var aiMenu = Menu(form, "AI Tools");
+            aiMenu.ShowDropDown();
+            aiMenu.HideDropDown();
+            return aiMenu.DropDownItems.Cast<ToolStripItem>().Select(i => i.Text).ToArray();
+        }
+
+        private static MainForm StartWithKey(string text)
+        {
+            UseStub();
+            File.WriteAllText(KeyPath, "test-key");
+            var form = Start();
+            Editor(form).Text = text;
+            AiTools(form);
+            return form;
+        }
 
         // Start, open, save
 
@@ -185,6 +272,87 @@ namespace SimplePad.Tests
             Menu(form, "Format", "Word Wrap").PerformClick();
             Check(!Editor(form).WordWrap, "word wrap still on");
             Equal(ScrollBars.Both, Editor(form).ScrollBars, "scroll bars");
+        }
+
+        // AI Tools
+
+        private static void TestAiToolsShowActionsOnlyWithStoredKey()
+        {
+            File.Delete(KeyPath);
+            var form = Start();
+            Equal("Enable AI", string.Join("|", AiTools(form)), "AI Tools without a key file");
+            File.WriteAllText(KeyPath, "   ");
+            Equal("Enable AI", string.Join("|", AiTools(form)), "AI Tools with a blank key");
+
+            When("Enable AI", dialog => Type(dialog, " typed key ", "OK"));
+            Menu(form, "AI Tools", "Enable AI").PerformClick();
+            Equal(" typed key ", File.ReadAllText(KeyPath), "key file after Enable AI");
+            var items = AiTools(form);
+            Equal(16, items.Length, "AI Tools item count");
+            Equal("✍️ Rewrite", items[0], "first action");
+            Equal("🔤 Correct Formatting", items[13], "fourteenth action");
+            Equal("✨ Custom...", items[15], "last item");
+
+            When("Change API Key", dialog => Type(dialog, "changed", "OK"));
+            Menu(form, "Help", "Change API Key").PerformClick();
+            Equal("changed", File.ReadAllText(KeyPath), "key file after Change API Key");
+        }
+
+        private static void TestPresetActionReplacesDocumentWithReply()
+        {
+            var form = StartWithKey("one" + Environment.NewLine + "two");
+            var editor = Editor(form);
+            Menu(form, "AI Tools", "✍️ Rewrite").PerformClick();
+            Until(() => editor.Text.StartsWith("["), "the reply");
+            Equal("[Rewrite the following text to improve clarity and flow, keeping all information.]" + Environment.NewLine + "one" + Environment.NewLine + "two",
+                editor.Text, "text after Rewrite");
+            Check(form.Text.EndsWith("* - SimplePad AI"), $"title after Rewrite: {form.Text}");
+        }
+
+        private static void TestTranslateAsksForLanguageOfEnglishText()
+        {
+            var form = StartWithKey("the cat is in the garden");
+            var editor = Editor(form);
+            When("Translate to...", dialog => Type(dialog, "German", "OK"));
+            Menu(form, "AI Tools", "🌐 Translate").PerformClick();
+            Until(() => editor.Text.StartsWith("["), "the reply");
+            Equal("[Translate the following text to German.]" + Environment.NewLine + "the cat is in the garden", editor.Text, "text after Translate");
+        }
+
+        private static void TestCustomActionIsSavedToMenuAndRemoved()
+        {
+            var form = StartWithKey("note");
+            var editor = Editor(form);
+            When("Custom AI Action", dialog =>
+            {
+                var boxes = dialog.Controls.OfType<TextBox>().ToArray();
+                boxes[0].Text = "Shout";
+                boxes[1].Text = "Make it loud.";
+                dialog.Controls.OfType<CheckBox>().Single().Checked = true;
+                Press(dialog, "Run");
+            });
+            Menu(form, "AI Tools", "✨ Custom...").PerformClick();
+            Until(() => editor.Text.StartsWith("["), "the reply");
+            Equal("[Make it loud.]" + Environment.NewLine + "note", editor.Text, "text after Custom");
+            Equal("Shout", AiTools(form).Last(), "saved action in AI Tools");
+
+            Menu(form, "AI Tools", "Shout", "Remove").PerformClick();
+            Equal("✨ Custom...", AiTools(form).Last(), "AI Tools after Remove");
+        }
+
+        private static void TestAiActionErrors()
+        {
+            var form = StartWithKey("unchanged");
+            Environment.SetEnvironmentVariable("SIMPLEPAD_OPENAI_URL", $"http://127.0.0.1:{FreePort()}/v1/chat/completions");
+            When("API Error", dialog => Press(dialog, "OK"));
+            Menu(form, "AI Tools", "📝 Summarize").PerformClick();
+            Until(() => Seen.Contains("API Error") && !Application.OpenForms.Cast<Form>().Any(f => f.Text == "Processing..."), "API Error and the popup closed");
+            Equal("unchanged", Editor(form).Text, "text after an API error");
+
+            File.Delete(KeyPath);
+            When("Activation Key Missing", dialog => Press(dialog, "OK"));
+            Menu(form, "AI Tools", "✍️ Rewrite").PerformClick();
+            Check(Seen.Contains("Activation Key Missing"), "no Activation Key Missing message");
         }
     }
 }
