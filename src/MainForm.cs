@@ -401,9 +401,9 @@ namespace SimplePad
             DragDrop += (_, e) =>
             {
                 var files = e.Data?.GetData(DataFormats.FileDrop) as string[];
-                // Only the first dropped file is opened. Unlike Open, this path does not ask about
-                // unsaved changes first.
-                if (files is { Length: > 0 })
+                // Only the first dropped file is opened. Like Open, this path asks about unsaved
+                // changes first.
+                if (files is { Length: > 0 } && ConfirmDiscardIfDirty())
                     LoadFromPath(files[0]);
             };
 
@@ -589,13 +589,15 @@ namespace SimplePad
         private void UpdateStatus()
         {
             int idx = _editor.SelectionStart;
-            int line = _editor.GetLineFromCharIndex(idx);
+            // Counted from the line of index 0, because Mono numbers the lines from 1 and .NET
+            // from 0.
+            int line = _editor.GetLineFromCharIndex(idx) - _editor.GetLineFromCharIndex(0);
             int lineStartIdx = _editor.GetFirstCharIndexFromLine(line);
             // GetFirstCharIndexFromLine returns -1 for a line that does not exist. In that case
             // the column falls back to the raw character index.
             int col = (lineStartIdx >= 0) ? (idx - lineStartIdx) : idx;
 
-            // Line and column are zero-based inside the TextBox, so 1 is added. The caret at index
+            // Line and column are zero-based here, so 1 is added. The caret at index
             // 0 shows "Ln 1, Col 1".
             _posLabel.Text = $"Ln {line + 1}, Col {col + 1}";
             _lenLabel.Text = $"Len {_editor.TextLength}";

@@ -126,6 +126,10 @@ namespace SimplePad.Tests
         private static void Press(Form dialog, string button) =>
             dialog.Controls.OfType<Button>().First(b => b.Text == button).PerformClick();
 
+        // Raises a protected On... event method, where no public call reaches it.
+        private static void Raise(Control control, string method, EventArgs e) =>
+            typeof(Control).GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(control, new object[] { e });
+
         private static void Type(Form dialog, string text, string button)
         {
             dialog.Controls.OfType<TextBox>().First().Text = text;
@@ -272,6 +276,35 @@ namespace SimplePad.Tests
             Menu(form, "Format", "Word Wrap").PerformClick();
             Check(!Editor(form).WordWrap, "word wrap still on");
             Equal(ScrollBars.Both, Editor(form).ScrollBars, "scroll bars");
+        }
+
+        private static void TestStatusBarShowsLineAndColumn()
+        {
+            var form = Start();
+            var labels = form.Controls.OfType<StatusStrip>().Single().Items;
+            Equal("Ln 1, Col 1", labels[0].Text, "position in a new document");
+            Equal("Len 0", labels[1].Text, "length in a new document");
+            var editor = Editor(form);
+            editor.Text = "ab" + Environment.NewLine + "cd";
+            editor.SelectionStart = editor.Text.IndexOf('c') + 1;
+            Raise(editor, "OnKeyUp", new KeyEventArgs(Keys.Right));
+            Equal("Ln 2, Col 2", labels[0].Text, "position after \"c\"");
+        }
+
+        private static void TestDropOpensFileAskingAboutUnsavedChanges()
+        {
+            var path = TempFile("dropped.txt", "dropped text");
+            var drop = new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { path }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy);
+            var form = Start();
+            Editor(form).Text = "draft";
+            When("SimplePad", dialog => Press(dialog, "Cancel"));
+            Raise(form, "OnDragDrop", drop);
+            Check(Seen.Contains("SimplePad"), "no question about unsaved changes");
+            Equal("draft", Editor(form).Text, "text after a drop, Cancel");
+
+            var clean = Start();
+            Raise(clean, "OnDragDrop", drop);
+            Equal("dropped text", Editor(clean).Text, "text after a drop");
         }
 
         // AI Tools
