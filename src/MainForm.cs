@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using System.Net.Http;
 using System.Threading.Tasks;
@@ -142,14 +143,13 @@ namespace SimplePad
                 {
                     // Simple check: if common English stopwords are present, assume English
                     string[] commonStopwords = new[] { "the", "and", "is", "are", "to", "of", "in", "that", "it", "for" };
-                    // Contains matches substrings, so "is" also hits "this" and "to" hits
-                    // "tomorrow". Two hits out of ten are enough, which means short non-English
-                    // text with such letter pairs can still count as English.
+                    // Only whole words count, so "is" does not hit "this" nor "in" hit "bin". Two
+                    // hits out of ten are enough.
                     string lowerText = text.ToLower();
                     int matchCount = 0;
                     foreach (var word in commonStopwords)
                     {
-                        if (lowerText.Contains(word)) matchCount++;
+                        if (Regex.IsMatch(lowerText, $@"\b{word}\b")) matchCount++;
                     }
                     likelyEnglish = (matchCount >= 2); // Heuristic: at least two stopwords match
                 }

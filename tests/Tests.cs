@@ -352,6 +352,15 @@ namespace SimplePad.Tests
             Equal("[Translate the following text to German.]" + Environment.NewLine + "the cat is in the garden", editor.Text, "text after Translate");
         }
 
+        private static void TestTranslateSendsOtherTextToEnglish()
+        {
+            var form = StartWithKey("Ich bin heute im Büro und arbeite");
+            var editor = Editor(form);
+            Menu(form, "AI Tools", "🌐 Translate").PerformClick();
+            Until(() => editor.Text.StartsWith("["), "the reply");
+            Equal("[Translate the following text to English.]" + Environment.NewLine + "Ich bin heute im Büro und arbeite", editor.Text, "text after Translate");
+        }
+
         private static void TestCustomActionIsSavedToMenuAndRemoved()
         {
             var form = StartWithKey("note");
