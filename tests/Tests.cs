@@ -62,6 +62,7 @@ namespace SimplePad.Tests
                 Timers.Clear();
                 foreach (var form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose();
             }
+            Directory.Delete(Temp, true);
             Console.WriteLine($"{passed} passed, {failed} failed");
             return failed == 0 ? 0 : 1;
         }
