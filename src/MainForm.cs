@@ -93,7 +93,7 @@ namespace SimplePad
                 // application data folder, and RunAiAction reads it too.
                 string keyPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SimplePad_openai.key");
                 string currentKey = File.Exists(keyPath) ? File.ReadAllText(keyPath) : "";
-                var keyForm = new Form() { Width = 400, Height = 150, Text = "Enable AI" };
+                using var keyForm = new Form() { Width = 400, Height = 150, Text = "Enable AI" };
                 var label = new Label() { Left = 10, Top = 20, Text = "Enter your activation Key:", Width = 360 };
                 var textBox = new TextBox() { Left = 10, Top = 50, Width = 360, Text = currentKey ?? "", UseSystemPasswordChar = true };
                 var okBtn = new Button() { Text = "OK", Left = 220, Width = 70, Top = 80, DialogResult = DialogResult.OK };
@@ -158,7 +158,7 @@ namespace SimplePad
                 // including empty text, is always sent with a request to translate into English.
                 if (likelyEnglish)
                 {
-                    var langForm = new Form() { Width = 350, Height = 150, Text = "Translate to..." };
+                    using var langForm = new Form() { Width = 350, Height = 150, Text = "Translate to..." };
                     var label = new Label() { Left = 10, Top = 20, Text = "Enter target language:", Width = 300 };
                     var txtLang = new TextBox() { Left = 10, Top = 50, Width = 300, Text = "Spanish" };
                     var ok = new Button() { Text = "OK", Left = 170, Width = 60, Top = 80, DialogResult = DialogResult.OK };
@@ -210,7 +210,7 @@ namespace SimplePad
             };
             var customItem = new ToolStripMenuItem("✨ Custom...") { ToolTipText = "Create and run your own AI prompt" };
             customItem.Click += (_, __) => {
-                var customForm = new Form() { Width = 400, Height = 260, Text = "Custom AI Action" };
+                using var customForm = new Form() { Width = 400, Height = 260, Text = "Custom AI Action" };
                 var lblName = new Label() { Left = 10, Top = 20, Text = "Action Name:", Width = 360 };
                 var txtName = new TextBox() { Left = 10, Top = 45, Width = 360, Text = "Custom" };
                 var lblPrompt = new Label() { Left = 10, Top = 80, Text = "Prompt for AI:", Width = 360 };
@@ -337,7 +337,7 @@ namespace SimplePad
             changeKeyItem.Click += (_, __) => {
                 string keyPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SimplePad_openai.key");
                 string currentKey = File.Exists(keyPath) ? File.ReadAllText(keyPath) : "";
-                var keyForm = new Form() { Width = 400, Height = 150, Text = "Change API Key" };
+                using var keyForm = new Form() { Width = 400, Height = 150, Text = "Change API Key" };
                 var label = new Label() { Left = 10, Top = 20, Text = "Enter your new activiation Key:", Width = 360 };
                 var textBox = new TextBox() { Left = 10, Top = 50, Width = 360, Text = currentKey ?? "", UseSystemPasswordChar = true };
                 var okBtn = new Button() { Text = "OK", Left = 220, Width = 70, Top = 80, DialogResult = DialogResult.OK };
@@ -654,8 +654,8 @@ namespace SimplePad
                 this.Location.X + (this.Width - processingForm.Width) / 2,
                 this.Location.Y + (this.Height - processingForm.Height) / 2
             );
-            // The popup is modeless, so the editor and menus stay usable while the request is
-            // running.
+            // The popup is modeless, so the window is disabled while the request runs, and no
+            // edit made meanwhile is overwritten by the reply.
             processingForm.Show();
             // Refresh paints the popup right away, before the await gives control back to the
             // message loop.
@@ -679,6 +679,7 @@ namespace SimplePad
 
                 try
                 {
+                    Enabled = false;
                     var response = await client.PostAsync(Environment.GetEnvironmentVariable("SIMPLEPAD_OPENAI_URL") ?? "https://api.openai.com/v1/chat/completions", jsonRequest);
                     // A non-2xx status throws here, so an invalid key shows up as an API error
                     // message.
@@ -704,9 +705,10 @@ namespace SimplePad
                 }
                 finally
                 {
-                    // Closing in finally ensures the popup goes away on success, on an HTTP error
-                    // status, and on a parse failure.
+                    // Closing in finally ensures the popup goes away, and the window is enabled
+                    // again, on success, on an HTTP error status, and on a parse failure.
                     processingForm.Close();
+                    Enabled = true;
                 }
             }
         }
