@@ -13,7 +13,7 @@ namespace SimplePad
 {
     public class MainForm : Form
     {
-        // Add custom AI actions storage
+        // Custom AI actions saved for this session
         private List<(string Name, string Prompt)> customAiActions = new();
         private readonly TextBox _editor = new TextBox
         {
@@ -309,7 +309,7 @@ namespace SimplePad
             };
             formatMenu.DropDownItems.Add(wordWrapItem);
 
-            // New Colors submenu under Format
+            // Colors submenu under Format
             var colorsMenu = new ToolStripMenuItem("&Colors");
             var bgColorItem = new ToolStripMenuItem("🪣 Background Color...");
             bgColorItem.Click += (_, __) => {
