@@ -95,7 +95,7 @@ namespace SimplePad
                 string currentKey = File.Exists(keyPath) ? File.ReadAllText(keyPath) : "";
                 using var keyForm = new Form() { Width = 400, Height = 150, Text = "Enable AI" };
                 var label = new Label() { Left = 10, Top = 20, Text = "Enter your activation Key:", Width = 360 };
-                var textBox = new TextBox() { Left = 10, Top = 50, Width = 360, Text = currentKey ?? "", UseSystemPasswordChar = true };
+                var textBox = new TextBox() { Left = 10, Top = 50, Width = 360, Text = currentKey, UseSystemPasswordChar = true };
                 var okBtn = new Button() { Text = "OK", Left = 220, Width = 70, Top = 80, DialogResult = DialogResult.OK };
                 var cancelBtn = new Button() { Text = "Cancel", Left = 300, Width = 70, Top = 80, DialogResult = DialogResult.Cancel };
                 keyForm.Controls.Add(label);
@@ -339,7 +339,7 @@ namespace SimplePad
                 string currentKey = File.Exists(keyPath) ? File.ReadAllText(keyPath) : "";
                 using var keyForm = new Form() { Width = 400, Height = 150, Text = "Change API Key" };
                 var label = new Label() { Left = 10, Top = 20, Text = "Enter your new activiation Key:", Width = 360 };
-                var textBox = new TextBox() { Left = 10, Top = 50, Width = 360, Text = currentKey ?? "", UseSystemPasswordChar = true };
+                var textBox = new TextBox() { Left = 10, Top = 50, Width = 360, Text = currentKey, UseSystemPasswordChar = true };
                 var okBtn = new Button() { Text = "OK", Left = 220, Width = 70, Top = 80, DialogResult = DialogResult.OK };
                 var cancelBtn = new Button() { Text = "Cancel", Left = 300, Width = 70, Top = 80, DialogResult = DialogResult.Cancel };
                 keyForm.Controls.Add(label);
@@ -626,10 +626,9 @@ namespace SimplePad
             }
 
             // Prepare prompt
-            string userInput = _editor.Text;
             // The instruction and the whole document are joined with a blank line between them.
             // The selection is ignored, and the entire editor text is sent.
-            string fullPrompt = promptPrefix + "\n\n" + userInput;
+            string fullPrompt = promptPrefix + "\n\n" + _editor.Text;
 
             // Show "Processing" popup
             var processingForm = new Form()
